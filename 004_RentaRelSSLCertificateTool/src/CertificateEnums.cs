@@ -25,6 +25,7 @@ namespace RentaRel.SSLCertificate.Tool
         MultipleResults = 4,
         AlreadyExists = 5,
         InvalidPassword = 6,
+        AdcsPingFailed = 7,
         // Validator found something concerning but didn't fail outright (e.g. ADCS
         // connects but with TLS verification disabled). Distinct from Success so
         // callers and scripts can branch on the lighter outcome.

@@ -93,7 +93,7 @@ namespace RentaRel.SSLCertificate.Tool
                             useIntegratedAuth: commandLine.UseIntegratedAuth,
                             username: commandLine.Username,
                             password: commandLine.AdcsPassword,
-                            acceptAnyTls: commandLine.AdcsAllowUntrustedCertificates,
+                            allowUntrustedCertificates: commandLine.AdcsAllowUntrustedCertificates,
                             cancellationToken: CancellationToken.None).GetAwaiter().GetResult();
                         // A warning is checked before success and printed to stdout like success.
                         // It still returns a nonzero exit code (10), so callers can tell it apart.

@@ -4,23 +4,6 @@ using RentaRel.Signotaur.Common.Utils;
 
 namespace RentaRel.Signotaur.Common.Asn1;
 
-/// <summary>The fields of a CMS SignerInfo, carried as DER passthrough values.</summary>
-public sealed record CAdESArchiveSignerFields(
-	ReadOnlyMemory<byte> VersionDer,
-	ReadOnlyMemory<byte> SidDer,
-	ReadOnlyMemory<byte> DigestAlgorithmDer,
-	ReadOnlyMemory<byte> SignedAttributesDer,
-	ReadOnlyMemory<byte> SignatureAlgorithmDer,
-	ReadOnlyMemory<byte> SignatureDer,
-	IReadOnlyList<ReadOnlyMemory<byte>> UnsignedAttributesDer);
-
-/// <summary>An in-place decomposition of an RFC 5652 SignedData, carried as DER passthrough values.</summary>
-public sealed record CAdESArchiveSignedData(
-	ReadOnlyMemory<byte> EContentTypeDer,
-	IReadOnlyList<ReadOnlyMemory<byte>> CertificateElementsDer,
-	IReadOnlyList<ReadOnlyMemory<byte>> CrlElementsDer,
-	IReadOnlyList<CAdESArchiveSignerFields> Signers);
-
 /// <summary>
 /// Reading and rebuilding of an RFC 5652 SignedData for the CAdES archive-timestamp-v3: the hash
 /// index over certificates, revocation elements and unsigned attributes, the message-imprint input

@@ -96,11 +96,11 @@ namespace RentaRel.Signotaur.Common.Asn1
       if (responseData.PeekTag().HasSameClassAndValue(Context2))
       {
         // byKey [2] EXPLICIT KeyHash (OCTET STRING)
-        return new OcspResponderId(responseData.ReadSequence(Context2).ReadOctetString(), isByKey: true);
+        return new OcspResponderId(responseData.ReadSequence(Context2).ReadOctetString(), ByKey: true);
       }
 
       // byName [1] EXPLICIT Name — keep the encoded Name as is.
-      return new OcspResponderId(responseData.ReadSequence(Context1).ReadEncodedValue().ToArray(), isByKey: false);
+      return new OcspResponderId(responseData.ReadSequence(Context1).ReadEncodedValue().ToArray(), ByKey: false);
     }
 
     private static OcspSingleResponse ReadSingleResponse(AsnReader single)

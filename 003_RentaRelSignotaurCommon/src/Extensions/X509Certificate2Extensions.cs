@@ -5,8 +5,6 @@ using System.Text;
 using Serilog;
 
 using RentaRel.Signotaur.Common.Asn1;
-using RentaRel.Signotaur.Common.Certificates;
-using RentaRel.Signotaur.Common.Constants;
 using RentaRel.Signotaur.Common.Enums;
 
 namespace RentaRel.Signotaur.Common.Extensions;

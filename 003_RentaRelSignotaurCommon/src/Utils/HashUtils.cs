@@ -28,7 +28,7 @@ public static class HashUtils
         return SHA256.HashData(data);
     }
 
-    public static string ToOid(HashAlgorithmName algorithm)
+    public static string ToOid(this HashAlgorithmName algorithm)
     {
         if (algorithm == HashAlgorithmName.SHA1)
         {
