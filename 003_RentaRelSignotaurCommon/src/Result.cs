@@ -83,11 +83,11 @@ namespace RentaRel.Signotaur.Common
 
         public Result(string? errorMessage, Exception? ex, int? errorStatusCode)
         {
-            // The order here differs from the base class: the exception is set first and its
-            // message is then overwritten by errorMessage, even when that is null.
+            // Same order as the base class: the message first, so that the exception fills it in
+            // only when no message is given.
+            ErrorMessage = errorMessage;
             if (ex != null)
                 Exception = ex;
-            ErrorMessage = errorMessage;
             ErrorStatusCode = errorStatusCode;
         }
 

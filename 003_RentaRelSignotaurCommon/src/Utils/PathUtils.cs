@@ -25,8 +25,10 @@ public static class PathUtils
         {
             var fullPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path));
             var baseFullPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(baseDirectory));
+            // A root ("/", "C:\") keeps its separator after trimming, so it gets no second one.
+            var basePrefix = Path.EndsInDirectorySeparator(baseFullPath) ? baseFullPath : baseFullPath + Path.DirectorySeparatorChar;
             return string.Equals(fullPath, baseFullPath, StringComparison.OrdinalIgnoreCase)
-                   || fullPath.StartsWith(baseFullPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
+                   || fullPath.StartsWith(basePrefix, StringComparison.OrdinalIgnoreCase);
         }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException)
         {
