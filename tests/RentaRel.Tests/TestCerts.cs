@@ -51,6 +51,7 @@ public static class TestCerts
         using var key = RSA.Create(2048);
         var request = Request(subject, key, usage, ekus);
         request.CertificateExtensions.Add(X509AuthorityKeyIdentifierExtension.CreateFromCertificate(issuer, true, false));
+        request.CertificateExtensions.Add(new X509SubjectKeyIdentifierExtension(request.PublicKey, false));
         foreach (var extension in extra ?? [])
             request.CertificateExtensions.Add(extension);
         var serial = RandomNumberGenerator.GetBytes(8);
