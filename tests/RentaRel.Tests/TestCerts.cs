@@ -56,7 +56,10 @@ public static class TestCerts
             request.CertificateExtensions.Add(extension);
         var serial = RandomNumberGenerator.GetBytes(8);
         serial[0] &= 0x7F;
-        using var cert = request.Create(issuer, DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddDays(30), serial);
+        var notAfter = DateTimeOffset.UtcNow.AddDays(30);
+        if (notAfter > issuer.NotAfter)
+            notAfter = issuer.NotAfter;
+        using var cert = request.Create(issuer, DateTimeOffset.UtcNow.AddHours(-1), notAfter, serial);
         return cert.CopyWithPrivateKey(key);
     }
 }
