@@ -5,16 +5,13 @@ namespace RentaRel.Signotaur.Common.Signing;
 
 /// <summary>
 /// Signature description for RSA PKCS#1 v1.5 signatures with the hash algorithm named in the
-/// constructor. The formatter and deformatter it creates carry that hash algorithm, so they can
-/// sign and verify a hash as soon as they are returned.
+/// constructor, kept as DigestAlgorithm. The formatter and deformatter it creates carry that hash
+/// algorithm, so they can sign and verify a hash as soon as they are returned.
 /// </summary>
 public abstract class RSAPKCS1SignatureDescription : SignatureDescription
 {
-    private readonly string _hashAlgorithm;
-
     protected RSAPKCS1SignatureDescription(string hashAlgorithm)
     {
-        _hashAlgorithm = hashAlgorithm;
         KeyAlgorithm = typeof(RSA).AssemblyQualifiedName;
         DigestAlgorithm = hashAlgorithm;
         FormatterAlgorithm = typeof(RSAPKCS1SignatureFormatter).AssemblyQualifiedName;
@@ -25,7 +22,7 @@ public abstract class RSAPKCS1SignatureDescription : SignatureDescription
     public sealed override AsymmetricSignatureFormatter CreateFormatter(AsymmetricAlgorithm key)
     {
         var formatter = new RSAPKCS1SignatureFormatter(key);
-        formatter.SetHashAlgorithm(_hashAlgorithm);
+        formatter.SetHashAlgorithm(DigestAlgorithm!);
         return formatter;
     }
 
@@ -33,7 +30,7 @@ public abstract class RSAPKCS1SignatureDescription : SignatureDescription
     public sealed override AsymmetricSignatureDeformatter CreateDeformatter(AsymmetricAlgorithm key)
     {
         var deformatter = new RSAPKCS1SignatureDeformatter(key);
-        deformatter.SetHashAlgorithm(_hashAlgorithm);
+        deformatter.SetHashAlgorithm(DigestAlgorithm!);
         return deformatter;
     }
 }
