@@ -44,16 +44,7 @@ public class CmsTests
         => new CertificateRevocationListBuilder().Build(_ca, 1, DateTimeOffset.UtcNow.AddDays(1), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
 
     /// <summary>A signed BasicOCSPResponse from the CA for the signer.</summary>
-    private byte[] BasicOcsp()
-    {
-        var (certId, _) = OcspEncoding.ParseRequestCertId(OcspEncoding.BuildRequest(_signer, _ca));
-        var now = DateTimeOffset.UtcNow;
-        var data = OcspResponseBuilder.BuildResponseData(SHA1.HashData(_ca.PublicKey.EncodedKeyValue.RawData), certId.HashAlgorithmOid,
-            certId.IssuerNameHash, certId.IssuerKeyHash, certId.SerialNumber, OcspCertStatus.Good, null, now, now, now.AddDays(1), null);
-        using var key = _ca.GetRSAPrivateKey()!;
-        return OcspResponseBuilder.AssembleBasicResponse(data, "1.2.840.113549.1.1.11",
-            key.SignData(data, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1), []);
-    }
+    private byte[] BasicOcsp() => TestCerts.BasicOcspResponse(_signer, _ca, _ca, DateTimeOffset.UtcNow);
 
     [Fact]
     public void EmbedRevocationKeepsTheSignatureValid()

@@ -41,17 +41,7 @@ public class RevocationTests
     /// <summary>Answers an OCSP request for <paramref name="target"/>, signed by <paramref name="signer"/>.</summary>
     private byte[] Respond(X509Certificate2 target, X509Certificate2 signer, OcspCertStatus status = OcspCertStatus.Good,
         DateTimeOffset? thisUpdate = null, DateTimeOffset? nextUpdate = null, ReadOnlyMemory<byte>? nonce = null)
-    {
-        var (certId, _) = OcspEncoding.ParseRequestCertId(OcspEncoding.BuildRequest(target, _ca));
-        var responseData = OcspResponseBuilder.BuildResponseData(
-            SHA1.HashData(signer.PublicKey.EncodedKeyValue.RawData), certId.HashAlgorithmOid, certId.IssuerNameHash,
-            certId.IssuerKeyHash, certId.SerialNumber, status, Now.AddDays(-1), Now,
-            thisUpdate ?? Now, nextUpdate ?? Now.AddDays(1), nonce);
-        using var key = signer.GetRSAPrivateKey()!;
-        var signature = key.SignData(responseData, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        var certs = signer.RawData.AsSpan().SequenceEqual(_ca.RawData) ? [] : new[] { signer.RawData };
-        return OcspResponseBuilder.AssembleBasicResponse(responseData, "1.2.840.113549.1.1.11", signature, certs);
-    }
+        => TestCerts.BasicOcspResponse(target, _ca, signer, Now, status, thisUpdate, nextUpdate, nonce);
 
     private bool Usable(byte[] basic) => RevocationValidator.IsUsableOcsp(basic, _leaf, _ca, Now, Logger.None);
 

@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using RentaRel.Signotaur.Common.Asn1;
 
 namespace RentaRel.Tests;
 
@@ -61,5 +62,24 @@ public static class TestCerts
             notAfter = issuer.NotAfter;
         using var cert = request.Create(issuer, DateTimeOffset.UtcNow.AddHours(-1), notAfter, serial);
         return cert.CopyWithPrivateKey(key);
+    }
+
+    /// <summary>
+    /// A BasicOCSPResponse for <paramref name="target"/> (issued by <paramref name="issuer"/>), made by
+    /// the library from its own request and signed by <paramref name="signer"/>; a signer other than the
+    /// issuer is embedded as the responder certificate.
+    /// </summary>
+    public static byte[] BasicOcspResponse(X509Certificate2 target, X509Certificate2 issuer, X509Certificate2 signer, DateTimeOffset now,
+        OcspCertStatus status = OcspCertStatus.Good, DateTimeOffset? thisUpdate = null, DateTimeOffset? nextUpdate = null, ReadOnlyMemory<byte>? nonce = null)
+    {
+        var (certId, _) = OcspEncoding.ParseRequestCertId(OcspEncoding.BuildRequest(target, issuer));
+        var responseData = OcspResponseBuilder.BuildResponseData(
+            SHA1.HashData(signer.PublicKey.EncodedKeyValue.RawData), certId.HashAlgorithmOid, certId.IssuerNameHash,
+            certId.IssuerKeyHash, certId.SerialNumber, status, now.AddDays(-1), now,
+            thisUpdate ?? now, nextUpdate ?? now.AddDays(1), nonce);
+        using var key = signer.GetRSAPrivateKey()!;
+        var signature = key.SignData(responseData, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        var certs = signer.RawData.AsSpan().SequenceEqual(issuer.RawData) ? [] : new[] { signer.RawData };
+        return OcspResponseBuilder.AssembleBasicResponse(responseData, "1.2.840.113549.1.1.11", signature, certs);
     }
 }
