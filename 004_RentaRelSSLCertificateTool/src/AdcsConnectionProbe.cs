@@ -18,7 +18,8 @@ public static class AdcsConnectionProbe
 
   /// <summary>
   /// Probes the configured ADCS instance. Wraps the shared prober and maps its result to an
-  /// SSLCertificate.Tool exit code (<see cref="ExitCodes.AdcsPingFailed"/>) on failure.
+  /// SSLCertificate.Tool exit code (<see cref="ExitCodes.AdcsPingFailed"/>) on failure, and
+  /// <see cref="ExitCodes.Warning"/> when it connected only by skipping TLS validation.
   /// </summary>
   public static async Task<Result<string>> ValidateAsync(
     string transport,
@@ -86,7 +87,11 @@ public static class AdcsConnectionProbe
     // AdcsPingFailed code.
     if (probeResult.IsSuccess && probeResult.Value is not null)
     {
-      return Result<string>.Success(probeResult.Value);
+      // The shared prober notes a TLS error it accepted only in its message; such a connection
+      // comes back as a Warning carrying that message.
+      return probeResult.Value.Contains("TLS chain validation was skipped")
+        ? Result<string>.Error(probeResult.Value, null, (int) ExitCodes.Warning)
+        : Result<string>.Success(probeResult.Value);
     }
 
     return Result<string>.Error(probeResult.ErrorMessage, null, (int) ExitCodes.AdcsPingFailed);

@@ -122,7 +122,7 @@ public class ValidateAdcsTests(CertSrvStandInFixture certSrv) : IClassFixture<Ce
 
             Assert.Equal(7, refused.Code);
             Assert.Contains("does not chain to a trusted root on this host. If you trust the network path to the CA, pass --adcsAllowUntrustedCertificates", refused.Err);
-            Assert.Equal(0, allowed.Code);
+            Assert.Equal(10, allowed.Code);
             Assert.Contains("TLS chain validation was skipped", allowed.Out);
         }
         finally
