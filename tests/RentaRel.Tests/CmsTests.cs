@@ -40,8 +40,7 @@ public class CmsTests
         return cms;
     }
 
-    private byte[] Crl()
-        => new CertificateRevocationListBuilder().Build(_ca, 1, DateTimeOffset.UtcNow.AddDays(1), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+    private byte[] Crl() => TestCerts.Crl(_ca, DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(1));
 
     /// <summary>A signed BasicOCSPResponse from the CA for the signer.</summary>
     private byte[] BasicOcsp() => TestCerts.BasicOcspResponse(_signer, _ca, _ca, DateTimeOffset.UtcNow);

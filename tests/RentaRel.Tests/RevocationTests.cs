@@ -109,19 +109,11 @@ public class RevocationTests
         Assert.Equal(Now.ToUnixTimeSeconds(), producedAt.ToUnixTimeSeconds());
     }
 
-    private static byte[] Crl(X509Certificate2 issuer, DateTimeOffset thisUpdate, DateTimeOffset nextUpdate, params X509Certificate2[] revoked)
-    {
-        var builder = new CertificateRevocationListBuilder();
-        foreach (var cert in revoked)
-            builder.AddEntry(cert, thisUpdate);
-        return builder.Build(issuer, 1, nextUpdate, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1, thisUpdate);
-    }
-
     [Fact]
     public void CrlNotListingTheLeafIsUsable()
     {
         using var other = TestCerts.Issue(_ca, "CN=Revoked Other", X509KeyUsageFlags.DigitalSignature);
-        var crl = Crl(_ca, Now.AddHours(-1), Now.AddDays(1), other);
+        var crl = TestCerts.Crl(_ca, Now.AddHours(-1), Now.AddDays(1), other);
 
         var parsed = RevocationAsnParser.ParseCertList(crl);
         Assert.Single(parsed.RevokedSerialNumbers);
@@ -133,8 +125,8 @@ public class RevocationTests
     {
         using var otherCa = TestCerts.Ca("CN=Other CA");
 
-        Assert.False(RevocationValidator.IsUsableCrl(Crl(_ca, Now.AddHours(-1), Now.AddDays(1), _leaf), _leaf, _ca, Now, Logger.None));
-        Assert.False(RevocationValidator.IsUsableCrl(Crl(_ca, Now.AddDays(-2), Now.AddDays(-1)), _leaf, _ca, Now, Logger.None));
-        Assert.False(RevocationValidator.IsUsableCrl(Crl(otherCa, Now.AddHours(-1), Now.AddDays(1)), _leaf, _ca, Now, Logger.None));
+        Assert.False(RevocationValidator.IsUsableCrl(TestCerts.Crl(_ca, Now.AddHours(-1), Now.AddDays(1), _leaf), _leaf, _ca, Now, Logger.None));
+        Assert.False(RevocationValidator.IsUsableCrl(TestCerts.Crl(_ca, Now.AddDays(-2), Now.AddDays(-1)), _leaf, _ca, Now, Logger.None));
+        Assert.False(RevocationValidator.IsUsableCrl(TestCerts.Crl(otherCa, Now.AddHours(-1), Now.AddDays(1)), _leaf, _ca, Now, Logger.None));
     }
 }

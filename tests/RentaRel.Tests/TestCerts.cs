@@ -64,6 +64,15 @@ public static class TestCerts
         return cert.CopyWithPrivateKey(key);
     }
 
+    /// <summary>A CRL signed by <paramref name="issuer"/> that lists <paramref name="revoked"/>.</summary>
+    public static byte[] Crl(X509Certificate2 issuer, DateTimeOffset thisUpdate, DateTimeOffset nextUpdate, params X509Certificate2[] revoked)
+    {
+        var builder = new CertificateRevocationListBuilder();
+        foreach (var cert in revoked)
+            builder.AddEntry(cert, thisUpdate);
+        return builder.Build(issuer, 1, nextUpdate, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1, thisUpdate);
+    }
+
     /// <summary>
     /// A BasicOCSPResponse for <paramref name="target"/> (issued by <paramref name="issuer"/>), made by
     /// the library from its own request and signed by <paramref name="signer"/>; a signer other than the
