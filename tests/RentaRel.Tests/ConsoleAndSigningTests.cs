@@ -41,39 +41,33 @@ public class ConsoleAndSigningTests
     [InlineData("dark", null, new[] { "--theme", "'purple'" }, ConsoleThemeMode.General)]
     public void ThemeFlagBeatsConfigNoColorBeatsConfigTheme(string configTheme, bool? configNoColor, string[] args, ConsoleThemeMode expected)
     {
-        lock (typeof(ConsoleThemes))
-        {
-            ConsoleThemes.SetTheme(configTheme, configNoColor, args);
+        ConsoleThemes.SetTheme(configTheme, configNoColor, args);
 
-            Assert.Equal(expected, ConsoleThemes.ThemeMode);
-        }
+        Assert.Equal(expected, ConsoleThemes.ThemeMode);
     }
 
     [Fact]
     public void NoColorTurnsThemesAndHelpStyleOff()
     {
-        lock (typeof(ConsoleThemes))
+        ConsoleThemes.SetTheme(["--theme", "dark"]);
+        Assert.NotSame(ConsoleTheme.None, ConsoleThemes.SelectTheme());
+        Assert.NotNull(ConsoleThemes.BuildHelpProviderStyle());
+        Assert.Same(ConsoleTheme.None, ConsoleThemes.SelectTheme(ConsoleThemeMode.None));
+
+        Environment.SetEnvironmentVariable("NO_COLOR", "1");
+        try
         {
-            ConsoleThemes.SetTheme(["--theme", "dark"]);
-            Assert.NotSame(ConsoleTheme.None, ConsoleThemes.SelectTheme());
-            Assert.NotNull(ConsoleThemes.BuildHelpProviderStyle());
-            Assert.Same(ConsoleTheme.None, ConsoleThemes.SelectTheme(ConsoleThemeMode.None));
-
-            Environment.SetEnvironmentVariable("NO_COLOR", "1");
-            try
-            {
-                Assert.True(ConsoleThemes.ColorsDisabled);
-                Assert.Same(ConsoleTheme.None, ConsoleThemes.SelectTheme(ConsoleThemeMode.Dark));
-                Assert.Null(ConsoleThemes.BuildHelpProviderStyle());
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("NO_COLOR", null);
-            }
-
-            ConsoleThemes.SetTheme(["--nc"]);
+            Assert.True(ConsoleThemes.ColorsDisabled);
+            Assert.Same(ConsoleTheme.None, ConsoleThemes.SelectTheme(ConsoleThemeMode.Dark));
             Assert.Null(ConsoleThemes.BuildHelpProviderStyle());
         }
+        finally
+        {
+            Environment.SetEnvironmentVariable("NO_COLOR", null);
+        }
+
+        ConsoleThemes.SetTheme(["--nc"]);
+        Assert.Null(ConsoleThemes.BuildHelpProviderStyle());
     }
 
     [Fact]

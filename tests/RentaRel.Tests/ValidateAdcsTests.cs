@@ -113,7 +113,7 @@ public class ValidateAdcsTests(CertSrvStandInFixture certSrv) : IClassFixture<Ce
         listener.Start();
         var endpoint = $"https://localhost:{((IPEndPoint)listener.LocalEndpoint).Port}/certsrv/";
         using var cts = new CancellationTokenSource();
-        var server = ServeTls(listener, cert, cts.Token);
+        _ = ServeTls(listener, cert, cts.Token);
         try
         {
             var refused = ValidateAdcs("s3cret", "--transport", "CertSrv", "--endpoint", endpoint, "--username", "alice");
