@@ -74,12 +74,15 @@ public class RevocationTests
     {
         using var delegateWithoutEku = TestCerts.Issue(_ca, "CN=Not A Responder", X509KeyUsageFlags.DigitalSignature, TestCerts.CodeSigning);
         using var otherLeaf = TestCerts.Issue(_ca, "CN=Other Leaf", X509KeyUsageFlags.DigitalSignature);
+        using var caNameImpostor = TestCerts.Ca("CN=Revocation Test CA");
+        using var forgedResponder = TestCerts.Issue(caNameImpostor, "CN=OCSP Responder", X509KeyUsageFlags.DigitalSignature, TestCerts.OcspSigning);
         var tampered = Respond(_leaf, _ca);
         tampered[^1] ^= 0xFF;
 
         Assert.False(Usable(Respond(_leaf, _ca, OcspCertStatus.Revoked)));
         Assert.False(Usable(tampered));
         Assert.False(Usable(Respond(_leaf, delegateWithoutEku)));
+        Assert.False(Usable(Respond(_leaf, forgedResponder)));
         Assert.False(Usable(Respond(_leaf, _ca, thisUpdate: Now.AddMinutes(10))));
         Assert.False(Usable(Respond(_leaf, _ca, thisUpdate: Now.AddDays(-2), nextUpdate: Now.AddMinutes(-1))));
         Assert.False(Usable(Respond(otherLeaf, _ca)));

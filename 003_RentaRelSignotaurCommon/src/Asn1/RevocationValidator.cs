@@ -1,4 +1,5 @@
 using Serilog;
+using System.Formats.Asn1;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using RentaRel.Signotaur.Common.Asn1;
@@ -144,13 +145,22 @@ public static class RevocationValidator
         continue;
       if (candidate.RawData.AsSpan().SequenceEqual(issuer.RawData))
         return candidate;
-      // Only the issuer name is compared here; the delegate's own signature is not verified
-      // against the issuer.
+      // A delegate must name the issuer, carry the OCSP-signing usage and be signed by the issuer.
       if (candidate.IssuerName.RawData.AsSpan().SequenceEqual(issuer.SubjectName.RawData)
-          && candidate.IsIntendedForOcspSigning())
+          && candidate.IsIntendedForOcspSigning()
+          && IsSignedByIssuer(candidate, issuer))
         return candidate;
     }
     return null;
+  }
+
+  private static bool IsSignedByIssuer(X509Certificate2 candidate, X509Certificate2 issuer)
+  {
+    // Certificate ::= SEQUENCE { tbsCertificate, signatureAlgorithm, signatureValue }
+    var certificate = new AsnReader(candidate.RawData, AsnEncodingRules.DER).ReadSequence();
+    var tbs = certificate.ReadEncodedValue();
+    var algorithmOid = certificate.ReadSequence().ReadObjectIdentifier();
+    return VerifySignature(tbs.Span, algorithmOid, certificate.ReadBitString(out _), issuer);
   }
 
   private static IEnumerable<X509Certificate2> Candidates(List<X509Certificate2> certs, X509Certificate2 issuer)
