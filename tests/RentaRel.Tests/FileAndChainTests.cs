@@ -77,6 +77,13 @@ public class FileAndChainTests : IDisposable
         Assert.Equal(existing, destination);
         Assert.Equal("fresh", File.ReadAllText(existing));
         Assert.False(File.Exists(source));
+
+        // tmpfs is another volume than the temp folder, so the in-place replace cannot be used.
+        var onOtherVolume = Path.Combine("/dev/shm", Path.GetRandomFileName());
+        File.WriteAllText(onOtherVolume, "from tmpfs");
+        Assert.True(FileUtils.TryRenameFile(onOtherVolume, Path.GetDirectoryName(existing)!, "app.dll", out _, out error, overwriteExisting: true), error);
+        Assert.Equal("from tmpfs", File.ReadAllText(existing));
+        Assert.False(File.Exists(onOtherVolume));
         Assert.Equal(["app.dll"], Directory.GetFiles(Path.GetDirectoryName(existing)!).Select(Path.GetFileName));
     }
 

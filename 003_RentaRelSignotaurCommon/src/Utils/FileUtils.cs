@@ -124,9 +124,9 @@ public static class FileUtils
                             sourceFile.Replace(destFile.FullName, backupFile.FullName, true);
                             renamed = true;
                         }
-                        catch (PlatformNotSupportedException)
+                        catch (Exception ex) when (ex is PlatformNotSupportedException or IOException)
                         {
-                            // this exception is thrown if the destination drive does not support the replace operation, so we just ignore it and fall through to the copy/delete/move method which will work on all file systems
+                            // thrown if the destination drive does not support the replace operation, or (IOException) if source and destination are on two different volumes, so we just ignore it and fall through to the copy/delete/move method which will work on all file systems
                             renamed = false;
                         }
                     }
