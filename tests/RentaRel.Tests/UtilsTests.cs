@@ -156,15 +156,15 @@ public class UtilsTests
     [Fact]
     public void XmlLoadCanonicaliseAndFind()
     {
-        var xml = "<root xmlns:a=\"urn:a\" xmlns:b=\"urn:b\">\n  <a:part xmlns:u=\"urn:unused\" Id=\"p1\" z=\"2\" y=\"1\"><b:x /></a:part>\n</root>"u8.ToArray();
+        var xml = "<root xmlns:a=\"urn:a\" xmlns:b=\"urn:b\">\n  <a:part xmlns:u=\"urn:unused\" Id=\"p1\" z=\"2\" y=\"1\">\n    <b:x />\n  </a:part>\n</root>"u8.ToArray();
         var doc = XmlUtils.LoadXmlFromBytes(xml);
         var part = XmlUtils.FindElementById(doc, "p1");
 
         Assert.Equal("<?xml version=\"1.0\" encoding=\"utf-8\"?>" + Encoding.UTF8.GetString(xml), Encoding.UTF8.GetString(XmlUtils.SerialiseToUtf8Bytes(doc)));
         Assert.Null(XmlUtils.FindElementById(doc, "p2"));
-        Assert.Equal("<a:part xmlns:a=\"urn:a\" xmlns:u=\"urn:unused\" Id=\"p1\" y=\"1\" z=\"2\"><b:x xmlns:b=\"urn:b\"></b:x></a:part>",
+        Assert.Equal("<a:part xmlns:a=\"urn:a\" xmlns:u=\"urn:unused\" Id=\"p1\" y=\"1\" z=\"2\">\n    <b:x xmlns:b=\"urn:b\"></b:x>\n  </a:part>",
             Encoding.UTF8.GetString(XmlUtils.CanonicaliseElement(part)));
-        Assert.Equal("<a:part xmlns:a=\"urn:a\" Id=\"p1\" y=\"1\" z=\"2\"><b:x xmlns:b=\"urn:b\"></b:x></a:part>",
+        Assert.Equal("<a:part xmlns:a=\"urn:a\" Id=\"p1\" y=\"1\" z=\"2\">\n    <b:x xmlns:b=\"urn:b\"></b:x>\n  </a:part>",
             Encoding.UTF8.GetString(XmlUtils.CanonicaliseElement(part, exclusive: true)));
         Assert.Throws<XmlException>(() => XmlUtils.LoadXmlFromBytes("<!DOCTYPE r [<!ENTITY e \"x\">]><r>&e;</r>"u8.ToArray()));
         Assert.Throws<ArgumentException>(() => XmlUtils.LoadXmlFromBytes([]));

@@ -82,12 +82,11 @@ public static XmlDocument LoadXml(string path)
         /// </summary>
         public static byte[] CanonicaliseElement(XmlElement element, bool exclusive = false)
         {
-            // The inclusive path reuses the source NameTable but leaves PreserveWhitespace false,
-            // so whitespace-only text between elements is dropped before canonicalisation. The
-            // exclusive path keeps it.
+            // The inclusive path reuses the source NameTable. Both paths keep whitespace-only text
+            // between elements, since it is part of the canonical form.
             var fragment = exclusive ? new XmlDocument()
                                      : new XmlDocument(element.OwnerDocument.NameTable);
-            if (exclusive) fragment.PreserveWhitespace = true;
+            fragment.PreserveWhitespace = true;
             // Only this element's subtree reaches the transform, so siblings and the rest of the
             // source document cannot affect the output.
             fragment.LoadXml(element.OuterXml);
