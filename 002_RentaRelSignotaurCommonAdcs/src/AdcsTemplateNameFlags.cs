@@ -11,7 +11,7 @@ public static class AdcsTemplateNameFlags
     public const int CT_FLAG_ENROLLEE_SUPPLIES_SUBJECT_ALT_NAME = 0x00010000;
 
     /// <summary>The template requires the SAN to carry an rfc822Name email SAN.</summary>
-    public const int CT_FLAG_SUBJECT_ALT_REQUIRE_EMAIL = 0x00000200;
+    public const int CT_FLAG_SUBJECT_ALT_REQUIRE_EMAIL = 0x04000000;
 
     /// <summary>
     /// Reads <paramref name="nameFlag"/> and returns the three AD-CS SAN policy bits.
@@ -25,7 +25,7 @@ public static class AdcsTemplateNameFlags
     public static (bool ENROLLEE_SUPPLIES_SUBJECT, bool ENROLLEE_SUPPLIES_SUBJECT_ALT_NAME, bool SUBJECT_ALT_REQUIRE_EMAIL) Parse(int nameFlag)
 #pragma warning restore IDE1006
     {
-        // Each field is true when its bit is set; other bits are ignored. For example, 0x00010201
+        // Each field is true when its bit is set; other bits are ignored. For example, 0x04010001
         // gives (true, true, true), and 0x00010000 gives (false, true, false).
         return (
             (nameFlag & CT_FLAG_ENROLLEE_SUPPLIES_SUBJECT) != 0,

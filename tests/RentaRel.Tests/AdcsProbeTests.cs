@@ -52,8 +52,8 @@ public class AdcsProbeTests
     }
 
     [Theory]
-    [InlineData(0x00010201, true, true, true)]
-    [InlineData(0x00000200, false, false, true)]
+    [InlineData(0x04010001, true, true, true)]
+    [InlineData(0x04000000, false, false, true)]
     public void TemplateNameFlagsReadEachBit(int flags, bool subject, bool altName, bool email)
     {
         Assert.Equal((subject, altName, email), AdcsTemplateNameFlags.Parse(flags));
