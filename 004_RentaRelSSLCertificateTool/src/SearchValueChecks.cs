@@ -15,9 +15,10 @@ namespace RentaRel.SSLCertificate.Tool
         {
             if (_canonicalNameCharacters == null)
             {
-                // The comma, plus, quote and semicolon are removed because they act as separators
-                // or need escaping in distinguished names.
-                _canonicalNameCharacters = Enumerable.Range(32, 126)
+                // The printable ASCII characters 32 to 126 (the second argument is a count); the
+                // comma, plus, quote and semicolon are removed because they act as separators or
+                // need escaping in distinguished names.
+                _canonicalNameCharacters = Enumerable.Range(32, 95)
                     .Select(i => (char)i)
                     .Where(c => !c.In('+', '"', ';', ','))
                     .ToArray();

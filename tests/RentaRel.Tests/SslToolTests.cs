@@ -63,6 +63,7 @@ public class SslToolTests
     [InlineData("a;b", "contains invalid characters")]
     [InlineData("a+b", "contains invalid characters")]
     [InlineData("a\"b", "contains invalid characters")]
+    [InlineData("a\u007fb", "contains invalid characters")]
     public void TrySelfSignedRefusesBadSubjects(string subject, string reason)
     {
         var (code, _, stderr) = Run(SslTool, "trySelfSigned", "--subjectName", subject);
