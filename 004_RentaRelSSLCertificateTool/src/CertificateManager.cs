@@ -189,7 +189,9 @@ internal class CertificateManager
         failureReasons.Clear();
       }
 
-      if (failureReasons.Count == 0)
+      // A friendly name left here means one certificate passed every check, so failures of later
+      // candidates do not count either.
+      if (failureReasons.Count == 0 || !string.IsNullOrWhiteSpace(friendlyName))
       {
         return (ExitCodes.Success, $"{thumbprint}|{storeName}|{friendlyName}");
       }
