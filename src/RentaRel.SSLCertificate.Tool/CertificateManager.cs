@@ -25,13 +25,13 @@ internal class CertificateManager
       storeName = _defaultStoreName;
     }
 
-    (ExitCodes exitCode, string message) exitAction = TryOpenStore(storeName, storeLocation, out X509Store? x509Store);
+    (ExitCodes exitCode, string message) openResult = TryOpenStore(storeName, storeLocation, out X509Store? x509Store);
     // On failure, the result from TryOpenStore is passed back unchanged. On success, its message
     // holds the store name that actually opened.
-    if (exitAction.exitCode != 0)
-      return exitAction;
+    if (openResult.exitCode != 0)
+      return openResult;
 
-    storeName = exitAction.message;
+    storeName = openResult.message;
 
     if (x509Store == null)
     {
@@ -80,11 +80,11 @@ internal class CertificateManager
       storeName = _defaultStoreName;
     }
 
-    (ExitCodes exitCode, string message) exitAction = TryOpenStore(storeName, storeLocation, out X509Store? x509Store);
-    if (exitAction.exitCode != 0)
-      return exitAction;
+    (ExitCodes exitCode, string message) openResult = TryOpenStore(storeName, storeLocation, out X509Store? x509Store);
+    if (openResult.exitCode != 0)
+      return openResult;
     
-    storeName = exitAction.message;
+    storeName = openResult.message;
     
     if (x509Store == null)
     {

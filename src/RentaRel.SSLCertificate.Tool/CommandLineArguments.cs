@@ -236,8 +236,8 @@ public class CommandLineArguments
         }
 
         // Strips one or two leading hyphens, so "-t" and "--t" give the same name "t".
-        var unescapeHyphens = arg.StartsWith("--") ? 2 : 1;
-        var argName = arg.Substring(unescapeHyphens);
+        var hyphenCount = arg.StartsWith("--") ? 2 : 1;
+        var argName = arg.Substring(hyphenCount);
         if (argName.Equals("help", StringComparison.OrdinalIgnoreCase) || argName.Equals("h", StringComparison.OrdinalIgnoreCase))
         {
           PrintUsage();

@@ -33,15 +33,15 @@ public static class AdcsDcomProbe
 
         // Returns null when the ProgID is not registered, which is reported as a missing install
         // rather than allowed to throw.
-        var progId = Type.GetTypeFromProgID("CertificateAuthority.Request");
-        if (progId is null)
+        var requestType = Type.GetTypeFromProgID("CertificateAuthority.Request");
+        if (requestType is null)
         {
             return Result<string>.Error("ADCS COM class 'CertificateAuthority.Request' is not registered on this machine. Install the ADCS client tools (RSAT / CertEnroll).");
         }
 
         // dynamic defers GetCAProperty binding to run time, so a wrong signature surfaces as a
         // runtime binder exception, which neither catch block handles.
-        dynamic request = Activator.CreateInstance(progId);
+        dynamic request = Activator.CreateInstance(requestType);
         if (request == null)
         {
             return Result<string>.Error("Failed to instantiate CertificateAuthority.Request COM object.");

@@ -239,16 +239,15 @@ public static class CertificateHelper
     /// </returns>
     public static bool VerifyKeyUsage(X509Certificate2 certificate)
     {
-        // Despite its name, noEnhancedKeyUsage is true when the EKU extension is present.
         var isSslCompatible = false;
-        var noEnhancedKeyUsage = false;
+        var hasEnhancedKeyUsage = false;
 
         foreach (var extension in certificate.Extensions)
         {
 
             if ( extension.Oid?.Value == "2.5.29.37") // Enhanced key usage
             {
-                noEnhancedKeyUsage = true;
+                hasEnhancedKeyUsage = true;
                 // If the extension has the EKU OID but cannot be read as
                 // X509EnhancedKeyUsageExtension, it still counts as present, so the result is
                 // false.
@@ -269,7 +268,7 @@ public static class CertificateHelper
 
         // A certificate without the EKU extension is accepted for any purpose, TLS server
         // included.
-        if (!noEnhancedKeyUsage)
+        if (!hasEnhancedKeyUsage)
         {
             // No enhanced key usage means all purposes are allowed
             isSslCompatible = true;

@@ -93,9 +93,9 @@ public class ByteUtils
         if (array == null) return null;
         int length = end - start;
         // The buffer is on the stack, so a very large range could exhaust it.
-        Span<byte> wOut = stackalloc byte[length];
-        array.AsSpan().Slice(start, length).CopyTo(wOut);
-        wOut.Reverse();
-        return Convert.ToHexString(wOut);
+        Span<byte> reversed = stackalloc byte[length];
+        array.AsSpan().Slice(start, length).CopyTo(reversed);
+        reversed.Reverse();
+        return Convert.ToHexString(reversed);
     }
 }

@@ -7,16 +7,16 @@ namespace RentaRel.Signotaur.Common.Utils
         /// </summary>
         public static string FormatFileSize(long bytes)
         {
-            string[] suffix = { "B", "KB", "MB", "GB", "TB", "PB", "EB" };
-            double dblBytes = bytes;
+            string[] suffixes = { "B", "KB", "MB", "GB", "TB", "PB", "EB" };
+            double size = bytes;
             int i = 0;
             // Stops at EB, which is enough for long.MaxValue.
-            while (dblBytes >= 1024 && i < suffix.Length - 1)
+            while (size >= 1024 && i < suffixes.Length - 1)
             {
-                dblBytes /= 1024;
+                size /= 1024;
                 i++;
             }
-            return $"{dblBytes:0.##} {suffix[i]}";
+            return $"{size:0.##} {suffixes[i]}";
         }
     }
 }
