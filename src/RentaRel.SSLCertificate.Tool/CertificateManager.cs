@@ -28,7 +28,7 @@ internal class CertificateManager
     (ExitCodes exitCode, string message) openResult = TryOpenStore(storeName, storeLocation, out X509Store? x509Store);
     // On failure, the result from TryOpenStore is passed back unchanged. On success, its message
     // holds the store name that actually opened.
-    if (openResult.exitCode != 0)
+    if (openResult.exitCode != ExitCodes.Success)
       return openResult;
 
     storeName = openResult.message;
@@ -81,7 +81,7 @@ internal class CertificateManager
     }
 
     (ExitCodes exitCode, string message) openResult = TryOpenStore(storeName, storeLocation, out X509Store? x509Store);
-    if (openResult.exitCode != 0)
+    if (openResult.exitCode != ExitCodes.Success)
       return openResult;
     
     storeName = openResult.message;

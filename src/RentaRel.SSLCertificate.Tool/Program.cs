@@ -4,7 +4,7 @@ namespace RentaRel.SSLCertificate.Tool
     {
         /// <summary>
         /// Scripts read the outcome from the return value, which is always an ExitCodes value cast
-        /// to int. The catch-all returns 99, the same number as UnknownError.
+        /// to int. The catch-all returns UnknownError.
         /// </summary>
         static int Main(string[] args)
         {
@@ -118,7 +118,7 @@ namespace RentaRel.SSLCertificate.Tool
             catch (Exception ex)
             {
                 Console.Error.WriteLine(ex.Message);
-                return 99;
+                return (int)ExitCodes.UnknownError;
             }
         }
     }

@@ -28,13 +28,13 @@ namespace RentaRel.SSLCertificate.Tool
 
             try
             {
-                // The certificate is valid for 1 and uses a 2048-bit key. The default friendly
+                // The certificate is valid for 1 year and uses a 2048-bit key. The default friendly
                 // name is built from the subject when none is given.
                 using var cert = SelfSignedServerCertificateBuilder.Generate(
                     subjectName,
                     string.IsNullOrEmpty(friendlyName) ? $"Signotaur Web Certificate: {subjectName}" : friendlyName,
                     1,
-                    2048);
+                    SelfSignedServerCertificateBuilder.DefaultKeySize);
 
                 // An empty password is treated as no password, so the exported PFX is unprotected
                 // in that case.

@@ -91,17 +91,16 @@ public static class OcspEncoding
       return null;
     }
 
-    Asn1Tag contextTag = new Asn1Tag(TagClass.ContextSpecific, 0, isConstructed: false);
     // A successful status with no responseBytes is treated like a failure and returns null without
     // logging.
-    if (!ocspResponse.HasData || !ocspResponse.PeekTag().HasSameClassAndValue(contextTag))
+    if (!ocspResponse.HasData || !ocspResponse.PeekTag().HasSameClassAndValue(Context0))
     {
       return null;
     }
 
     // HasSameClassAndValue ignores the constructed bit, so this primitive tag still reads the
     // explicit [0] wrapper.
-    AsnReader responseBytesSeq = ocspResponse.ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 0, isConstructed: false));
+    AsnReader responseBytesSeq = ocspResponse.ReadSequence(Context0);
     AsnReader contentReader = responseBytesSeq.ReadSequence();
     string responseType = contentReader.ReadObjectIdentifier();
     // The octet string is read before the type check, so a malformed inner element throws even
@@ -130,7 +129,7 @@ public static class OcspEncoding
     AsnReader tbs = outer.ReadSequence().ReadSequence(); // BasicOCSPResponse > ResponseData
 
     // version [0] DEFAULT v1 OPTIONAL
-    if (tbs.HasData && tbs.PeekTag().HasSameClassAndValue(new Asn1Tag(TagClass.ContextSpecific, 0, isConstructed: false)))
+    if (tbs.HasData && tbs.PeekTag().HasSameClassAndValue(Context0))
     {
       // Skipping an explicit version keeps the next element aligned on responderID.
       tbs.ReadEncodedValue();
@@ -189,7 +188,7 @@ public static class OcspEncoding
       return null;
     }
 
-    AsnReader extensionsWrapper = tbs.ReadSequence(new Asn1Tag(TagClass.ContextSpecific, 2, isConstructed: false));
+    AsnReader extensionsWrapper = tbs.ReadSequence(Context2);
     AsnReader extensions = extensionsWrapper.ReadSequence();
     while (extensions.HasData)
     {

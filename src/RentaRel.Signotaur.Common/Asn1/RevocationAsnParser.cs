@@ -203,7 +203,7 @@ namespace RentaRel.Signotaur.Common.Asn1
       }
 
       var tag = reader.PeekTag();
-      return tag == Asn1Tag.UtcTime || tag == new Asn1Tag(UniversalTagNumber.GeneralizedTime);
+      return tag == Asn1Tag.UtcTime || tag == Asn1Tag.GeneralizedTime;
     }
 
     /// <summary>

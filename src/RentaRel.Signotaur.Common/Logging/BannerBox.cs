@@ -23,7 +23,7 @@ public static class BannerBox
         // Three characters for the indent plus the text length in UTF-16 units. For example,
         // segments "Signed" and " ok" give 3 + 9 = 12, so innerWidth = max(60, 12 + 3 + 1) = 60.
         int VisibleLength(IReadOnlyList<BannerSegment> line) =>
-            "   ".Length + line.Sum(segment => segment.Text.Length);
+            Indent + line.Sum(segment => segment.Text.Length);
 
         // With no lines nothing is printed, which also keeps Max from running on an empty
         // sequence.
