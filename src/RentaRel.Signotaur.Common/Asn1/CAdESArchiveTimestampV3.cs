@@ -118,16 +118,16 @@ public static class CAdESArchiveTimestampV3
 		var writer = new AsnWriter(AsnEncodingRules.DER);
 		// All four groups are always present, even when a group is empty. Each element's full DER,
 		// including its tag, is hashed.
-		using (var seq = writer.PushSequence())
+		using (writer.PushSequence())
 		{
-			using (var digestAlgSeq = writer.PushSequence())
+			using (writer.PushSequence())
 			{
 				// Only the OID is written, with no parameters field, so the algorithm identifier
 				// is an OID-only sequence.
 				writer.WriteObjectIdentifier(hashAlgorithm.ToOid());
 			}
 
-			using (var certGroup = writer.PushSequence())
+			using (writer.PushSequence())
 			{
 				foreach (var element in certificateElements)
 				{
@@ -135,7 +135,7 @@ public static class CAdESArchiveTimestampV3
 				}
 			}
 
-			using (var crlGroup = writer.PushSequence())
+			using (writer.PushSequence())
 			{
 				foreach (var element in crlElements)
 				{
@@ -143,7 +143,7 @@ public static class CAdESArchiveTimestampV3
 				}
 			}
 
-			using (var attrGroup = writer.PushSequence())
+			using (writer.PushSequence())
 			{
 				foreach (var attribute in unsignedAttributes)
 				{

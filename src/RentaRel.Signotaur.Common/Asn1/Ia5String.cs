@@ -1,5 +1,3 @@
-using System.Formats.Asn1;
-
 namespace RentaRel.Signotaur.Common.Asn1;
 
 public static class Ia5String

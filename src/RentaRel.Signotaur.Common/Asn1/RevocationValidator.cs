@@ -2,7 +2,6 @@ using Serilog;
 using System.Formats.Asn1;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using RentaRel.Signotaur.Common.Asn1;
 using RentaRel.Signotaur.Common.Extensions;
 using RentaRel.Signotaur.Common.Utils;
 

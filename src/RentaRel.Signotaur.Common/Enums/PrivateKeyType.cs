@@ -1,5 +1,3 @@
-using System.Runtime;
-
 namespace RentaRel.Signotaur.Common.Enums
 {
 	/// <summary>

@@ -528,7 +528,6 @@ public static class X509Certificate2Extensions
   /// </summary>
   public static (CertificateKeyType KeyType, int KeySize) GetCertificateKeyInfo(this X509Certificate2 certificate)
   {
-    var publicKey = certificate.PublicKey;
     // The getters are tried in order and the first non-null one decides; each key that is created
     // is disposed when the method returns.
     using var rsa = certificate.GetRSAPublicKey();

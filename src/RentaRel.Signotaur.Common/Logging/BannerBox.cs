@@ -32,8 +32,8 @@ public static class BannerBox
         var dark = ConsoleThemes.ThemeMode == ConsoleThemeMode.Dark;
         var colorsEnabled = !ConsoleThemes.ColorsDisabled;
         var frameColor    = dark ? ConsoleColor.Cyan    : ConsoleColor.DarkCyan;
-        // Null in both themes, so body text keeps the console's current colour.
-        ConsoleColor? bodyColor = dark ? null           : null;
+        // No colour in either theme, so body text keeps the console's current colour.
+        ConsoleColor? bodyColor = null;
         var mutedColor    = dark ? ConsoleColor.Gray    : ConsoleColor.DarkGray;
 
         // Inner width = widest line (including indent) + padding, at least MinWidth

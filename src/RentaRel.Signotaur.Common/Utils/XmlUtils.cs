@@ -92,7 +92,7 @@ public static XmlDocument LoadXml(string path)
             fragment.LoadXml(element.OuterXml);
 
             Transform canon = exclusive
-                ? (Transform)new XmlDsigExcC14NTransform()
+                ? new XmlDsigExcC14NTransform()
                 : new XmlDsigC14NTransform(includeComments: false);
 
             canon.LoadInput(fragment);
